@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 namespace NxNet_V2.Tests
@@ -90,6 +91,64 @@ namespace NxNet_V2.Tests
                 Assert.False(new NeuralNet().LoadNet(file));
             }
             finally { File.Delete(file); }
+        }
+
+        const double ErrorLimit = 0.002;
+
+        // Trains a {2, 4, 1} net on the normalised table, cycle by cycle, until VerifyTraining stops it.
+        static NeuralNet Trained(DataManager dm)
+        {
+            int[] nodes = { dm.DataColumns - 1, 4, 1 };
+            NeuralNet net = new NeuralNet(ref nodes);
+            net.InitializeWeights();
+            Assert.Equal(NeuralNet.TrainingFlags.SavedWeights, net.VerifyTraining(dm, 0.0));
+            double first = net.GetTestError();
+            Assert.Equal(NeuralNet.TrainingFlags.IgnoredWeights, net.VerifyTraining(dm, 0.0));
+            NeuralNet.TrainingFlags flag = NeuralNet.TrainingFlags.SavedWeights;
+            for (int cycle = 0; cycle < 3000 && flag != NeuralNet.TrainingFlags.Stopped; cycle++)
+            {
+                net.TrainNet(dm);
+                flag = net.VerifyTraining(dm, ErrorLimit);
+            }
+            Assert.Equal(NeuralNet.TrainingFlags.Stopped, flag);
+            Assert.True(net.GetTestError() < ErrorLimit && net.GetTestError() < first);
+            return net;
+        }
+
+        [Fact]
+        public void TrainingLowersTheTestErrorUntilVerifyTrainingStopsIt()
+        {
+            Trained(DataManagerTests.Loaded(DataManagerTests.WriteData("data.csv"), true));
+        }
+
+        [Fact]
+        public void EvaluateNetFindsAStrongSignificantCorrelation()
+        {
+            DataManager dm = DataManagerTests.Loaded(DataManagerTests.WriteData("data.csv"), true);
+            NeuralNet net = Trained(dm);
+
+            net.EvaluateNet(dm);
+
+            double r = net._eval_r[0];
+            Assert.InRange(r, 0.9, 1.0);
+            Assert.Equal(r * Math.Sqrt(18 / (1 - r * r)), net._eval_t[0], 9);
+            Assert.InRange(net._eval_p[0], 0.0, 1e-6);
+        }
+
+        [Fact]
+        public void ProbTMatchesStudentTTableForEvenAndOddDegreesOfFreedom()
+        {
+            MethodInfo probT = typeof(NeuralNet).GetMethod("prob_t", BindingFlags.NonPublic | BindingFlags.Instance);
+            NeuralNet net = new NeuralNet();
+            // One-sided 95% and 99.5% points of Student's t for 1 to 6 and 10 degrees of freedom.
+            double[,] table = { { 1, 6.314, 63.657 }, { 2, 2.920, 9.925 }, { 3, 2.353, 5.841 }, { 4, 2.132, 4.604 },
+                                { 5, 2.015, 4.032 }, { 6, 1.943, 3.707 }, { 10, 1.812, 3.169 } };
+            for (int i = 0; i < table.GetLength(0); i++)
+            {
+                object df = (int)table[i, 0];
+                Assert.Equal(0.95, (double)probT.Invoke(net, new[] { table[i, 1], df }), 3);
+                Assert.Equal(0.995, (double)probT.Invoke(net, new[] { table[i, 2], df }), 3);
+            }
         }
     }
 }
