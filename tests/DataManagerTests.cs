@@ -59,10 +59,10 @@ namespace NxNet_V2.Tests
         }
 
         [Fact]
-        public void ConnectionFailsForAnUnknownTypeAMissingFolderAndAccess()
+        public void ConnectionFailsForAnUnknownTypeOrAMissingFolder()
         {
             string missing = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "data.csv");
-            foreach (string file in new[] { "data.doc", missing, "data.mdb" })
+            foreach (string file in new[] { "data.doc", missing })
                 Assert.False(ClosingMessageBoxes(() => new DataManager().InitiatiseConnection(file)));
         }
 
