@@ -11,11 +11,11 @@ namespace NxNet_V2.Tests
 
         // A {2, 2, 1} net whose weights are set by hand; the hidden layer is put in through
         // SetHiddenLayer so that its public Weight arrays can be reached.
-        static NeuralNet HandWeightedNet(out Layer hidden)
+        static NeuralNet HandWeightedNet()
         {
             int[] nodes = { 2, 2, 1 };
             NeuralNet net = new NeuralNet(ref nodes);
-            hidden = new Layer(2);
+            Layer hidden = new Layer(2);
             net.SetHiddenLayer(hidden, 2);
             net.CreateConnections();
             hidden.Weight[0] = new double[] { 0.5, -1.0 };
@@ -27,8 +27,7 @@ namespace NxNet_V2.Tests
         [Fact]
         public void QueryNetAnswersTheLogisticOfTheWeightedSumsLayerByLayer()
         {
-            Layer hidden;
-            NeuralNet net = HandWeightedNet(out hidden);
+            NeuralNet net = HandWeightedNet();
             double[] input = { 0.2, 0.7 };
             double[] output = new double[1];
 
@@ -42,8 +41,7 @@ namespace NxNet_V2.Tests
         [Fact]
         public void SavedStateLoadsIntoANewNetThatAnswersAlike()
         {
-            Layer hidden;
-            NeuralNet saved = HandWeightedNet(out hidden);
+            NeuralNet saved = HandWeightedNet();
             string[] labels = { "x", "y", "z" };
             for (int i = 0; i < 2; i++)
             {
