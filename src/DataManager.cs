@@ -217,17 +217,24 @@ namespace NxNet_V2
                 // This runs only after the min/max pass, so _min and _max hold the raw bounds.
                 // Passing Max(i) and Min(i) to ScaleValue then maps a normalised value back to its
                 // raw value.
+                // Value columns are retyped as double first, so that normalised values are not
+                // rounded to an integer column's type; a column's type can change only before it
+                // holds data, so the rows are imported into a retyped copy that replaces the table.
+                DataTable table = this.Tables[0].Clone();
+                for (int cols = 0; cols < _cols; cols++) table.Columns[cols + 1].DataType = typeof(double);
+                foreach (DataRow row in this.Tables[0].Rows) table.ImportRow(row);
+                this.Tables.Clear();
+                this.Tables.Add(table);
                 for (int cols = 0; cols < _cols; cols++)
                 {
                     for (int rows = 0; rows < _cases; rows++)
                     {
                         double val = Convert.ToDouble(this.Tables[0].Rows[rows][cols + 1]);
                         // For example, with min 10 and max 30, a raw value of 25 becomes (25 - 10)
-                        // / 20 = 0.75.
-                        val = (val - _min[cols]) / (_max[cols] - _min[cols]);
+                        // / 20 = 0.75. A column whose values are all equal becomes 0.
+                        val = _max[cols] == _min[cols] ? 0 : (val - _min[cols]) / (_max[cols] - _min[cols]);
                         this.Tables[0].Rows[rows].BeginEdit();
-                        // The value is stored as a double, which is the type the (double) cast in
-                        // the Get*Case methods expects.
+                        // The value is stored as a double, since the column was retyped above.
                         this.Tables[0].Rows[rows][cols + 1] = val;
                         this.Tables[0].Rows[rows].EndEdit();
                     }
@@ -297,23 +304,23 @@ namespace NxNet_V2
         {
             for (int i = 0; i < sample.Length; i++)
             {
-                // The direct cast needs the stored cell to already be a double. A cell of another
-                // numeric type throws here.
-                sample[i] = (double)Tables[0].Rows[_trainsample[index]].ItemArray[i + 1];
+                // Convert.ToDouble also reads a cell of another numeric type, such as an integer
+                // column that was not normalised.
+                sample[i] = Convert.ToDouble(Tables[0].Rows[_trainsample[index]].ItemArray[i + 1]);
             }
         }
         public void GetVerifyCase(int index, ref double[] sample)			//Access verification sample at specified index
         {
             for (int i = 0; i < sample.Length; i++)
             {
-                sample[i] = (double)Tables[0].Rows[_verifysample[index]].ItemArray[i + 1];
+                sample[i] = Convert.ToDouble(Tables[0].Rows[_verifysample[index]].ItemArray[i + 1]);
             }
         }
         public void GetEvalCase(int index, ref double[] sample)				//Access evaluation sample at specified index
         {
             for (int i = 0; i < sample.Length; i++)
             {
-                sample[i] = (double)Tables[0].Rows[_evalsample[index]].ItemArray[i + 1];
+                sample[i] = Convert.ToDouble(Tables[0].Rows[_evalsample[index]].ItemArray[i + 1]);
             }
         }
 
@@ -327,7 +334,7 @@ namespace NxNet_V2
         {
             // For example, NormaliseValue(25, 30, 10) gives 0.75, and ScaleValue(0.75, 30, 10)
             // gives back 25.
-            double new_val = (val - min) / (max - min);
+            double new_val = max == min ? 0 : (val - min) / (max - min);
             return new_val;
         }
         public double ScaleValue(double val, double max, double min) //Scales Output Data

@@ -130,7 +130,8 @@ namespace System.Data.OleDb
 
         public OleDbCommand UpdateCommand { get; set; }
 
-        //Runs "SELECT * FROM [table]" into a new table of the data set; numeric columns are typed Double
+        //Runs "SELECT * FROM [table]" into a new table of the data set; numeric columns are typed Double,
+        //or Integer where a text file holds only whole numbers
         public int Fill(DataSet dataSet, string srcTable)
         {
             Match select = Match(@"^SELECT \* FROM " + Name + "$", _select.CommandText);
@@ -138,10 +139,13 @@ namespace System.Data.OleDb
             DataTable table = dataSet.Tables.Add(srcTable);
             for (int c = 0; c < source.Header.Length; c++)
             {
-                bool numeric = true;
+                bool numeric = true, whole = _select.Connection.IsText;
                 for (int r = 1; r < source.Rows.Count; r++)
+                {
                     numeric &= source.Rows[r][c] == null || Number(source.Rows[r][c]) != null;
-                table.Columns.Add(source.Header[c], numeric ? typeof(double) : typeof(string));
+                    whole &= source.Rows[r][c] == null || int.TryParse(source.Rows[r][c], NumberStyles.Integer, CultureInfo.InvariantCulture, out _);
+                }
+                table.Columns.Add(source.Header[c], !numeric ? typeof(string) : whole ? typeof(int) : typeof(double));
             }
             for (int r = 1; r < source.Rows.Count; r++)
             {
@@ -149,7 +153,7 @@ namespace System.Data.OleDb
                 for (int c = 0; c < values.Length; c++)
                 {
                     string cell = source.Rows[r][c];
-                    values[c] = cell == null ? DBNull.Value : table.Columns[c].DataType == typeof(double) ? (object)Number(cell).Value : cell;
+                    values[c] = cell == null ? DBNull.Value : table.Columns[c].DataType != typeof(string) ? (object)Number(cell).Value : cell;
                 }
                 table.LoadDataRow(values, true);
             }

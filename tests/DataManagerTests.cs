@@ -93,6 +93,21 @@ namespace NxNet_V2.Tests
         }
 
         [Fact]
+        public void CasesHoldWholeNumbersUnnormalisedAndZeroForAConstantColumn()
+        {
+            double[] c = new double[3];
+            Loaded(WriteData("data.csv"), false).GetTrainingCase(0, ref c);
+            Assert.Equal(c[0] + c[1], c[2]);
+
+            string file = WriteData("data.csv");
+            File.WriteAllLines(file, File.ReadAllLines(file).Select((line, i) => i == 0 ? line : line.Substring(0, line.LastIndexOf(',')) + ",7"));
+            DataManager dm = Loaded(file, true);
+            dm.GetTrainingCase(0, ref c);
+            Assert.Equal(0, c[2]);
+            Assert.Equal(7, dm.ScaleValue(c[2], dm.Max(2), dm.Min(2)));
+        }
+
+        [Fact]
         public void InitialiseFailsOnABlankOrNonNumericCell()
         {
             foreach (string bad in new[] { "", "abc" })
@@ -115,11 +130,11 @@ namespace NxNet_V2.Tests
             string[] before = File.ReadAllLines(file);
             DataManager dm = Loaded(file, false);
 
-            dm.Tables[0].Rows[3]["y"] = 999.5;
+            dm.Tables[0].Rows[3]["y"] = 999;
             Assert.True(dm.UpdateDataSource(new ArrayList { "y" }));
 
             string[] after = File.ReadAllLines(file);
-            Assert.Equal("4\t3\t10\t999.5", after[4]);
+            Assert.Equal("4\t3\t10\t999", after[4]);
             after[4] = before[4];
             Assert.Equal(before, after);
         }
