@@ -47,6 +47,7 @@ namespace NxNet_V2
         public bool InitiatiseConnection(string datasource)
         {
             //Use OLEDB driver to read the file object in the format required by its filetype
+            _connection_builder.Clear();    //drops the Extended Properties of a source opened before
             _connection_builder.Provider = "Microsoft.Jet.OLEDB.4.0";
             //Determine file object file type and set up Connection String appropriately
             switch (Path.GetExtension(datasource))

@@ -673,7 +673,7 @@ namespace NxNet_V2
 				if (_eval_r[j] == 1)
 				{
 					_eval_t[j] = System.Double.MaxValue;
-					_eval_p[j] = System.Double.MinValue;
+					_eval_p[j] = 0.0;
 				}
 				else
 				{
@@ -695,7 +695,8 @@ namespace NxNet_V2
 			int l, j, x, k;
 			Layer layer, prelayer;
 
-			FileStream outfile = new System.IO.FileStream (filename, FileMode.Create);
+			// The using declaration closes the file also when a write throws.
+			using FileStream outfile = new System.IO.FileStream (filename, FileMode.Create);
 			if (outfile == null)
 			{
 				return (false);
@@ -781,10 +782,10 @@ namespace NxNet_V2
 			char[] header = { 'N', 'N', 'E', 'T' };
 			int dim, l, j, x, k;
 			Layer layer, prelayer;
-			FileStream infile;
 			BinaryReader reader;
 
-			infile = new System.IO.FileStream (filename, FileMode.Open, FileAccess.Read);
+			// The using declaration closes the file also when a read throws.
+			using FileStream infile = new System.IO.FileStream (filename, FileMode.Open, FileAccess.Read);
 			if (infile == null)
 			{
 				return (false);
