@@ -233,7 +233,7 @@ namespace NxNet_V2
                         double val = Convert.ToDouble(this.Tables[0].Rows[rows][cols + 1]);
                         // For example, with min 10 and max 30, a raw value of 25 becomes (25 - 10)
                         // / 20 = 0.75. A column whose values are all equal becomes 0.
-                        val = _max[cols] == _min[cols] ? 0 : (val - _min[cols]) / (_max[cols] - _min[cols]);
+                        val = NormaliseValue(val, _max[cols], _min[cols]);
                         this.Tables[0].Rows[rows].BeginEdit();
                         // The value is stored as a double, since the column was retyped above.
                         this.Tables[0].Rows[rows][cols + 1] = val;
