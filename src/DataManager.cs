@@ -103,10 +103,10 @@ namespace NxNet_V2
                     sourceTables = _connection.GetSchema("Tables");
                     DataSourceTableNames.Clear();
                     //create collection of table name strings that may be used in the data set
-                    foreach (DataRow tables in sourceTables.Rows)
+                    foreach (DataRow table in sourceTables.Rows)
                     {
                         // Turning '#' back into '.' restores the file name of each text table.
-                        DataSourceTableNames.Add(tables[2].ToString().Replace("#", ".")); //[2]:3rd column == TABLE_NAME
+                        DataSourceTableNames.Add(table[2].ToString().Replace("#", ".")); //[2]:3rd column == TABLE_NAME
                     }
                     _connection.Close();
                 }
@@ -254,21 +254,21 @@ namespace NxNet_V2
             {
                 //Create UpdateCommand for the update statement
                 //The parameter query variable is spliced into the query statement below
-                string strQueryMock = "";
+                string strSetList = "";
                 for (int x = 0; x < col_names.Count; x++)
                 {
                     // Each name is bracket-quoted with ']' doubled, giving a SET list such as "[a]
                     // = ? , [b] = ?".
-                    strQueryMock += "[" + Convert.ToString(col_names[x]).Replace("]", "]]") + "] " + "= ? ";
+                    strSetList += "[" + Convert.ToString(col_names[x]).Replace("]", "]]") + "] " + "= ? ";
                     if (x < col_names.Count - 1)
                     {
-                        strQueryMock += ", ";
+                        strSetList += ", ";
                     }
                 }
                 //The placeholders are filled when the commands are executed
                 //These updates all columns for a given record
                 _data_adapter.UpdateCommand =
-                        new OleDbCommand(@"UPDATE [" + Tables[0].TableName.Replace("]", "]]") + @"] SET " + strQueryMock + 
+                        new OleDbCommand(@"UPDATE [" + Tables[0].TableName.Replace("]", "]]") + @"] SET " + strSetList + 
                         @" WHERE ([" + Tables[0].Columns[0].ColumnName.Replace("]", "]]") + @"] = ?)", _connection);
                 //Populates the data_adapter.Update Parameter queries
                 for (int x = 0; x < col_names.Count; x++)

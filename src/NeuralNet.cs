@@ -384,18 +384,18 @@ namespace NxNet_V2
 			for (int i = _total_layers - 1; i > 0; i--)
 			{
 				int j, k;
-				double backtobackprop_weighted_error;
+				double weighted_error;
 				Layer layer = _layers[i];
 				Layer prelayer = _layers[i - 1];
 
 				for (k = 0; k < prelayer.Nodes; k++)
 				{
-					backtobackprop_weighted_error = 0;
+					weighted_error = 0;
 					for (j = 0; j < layer.Nodes; j++)
 					{
 						// Weighted error is summed with the weights from before this step's
 						// update, because _adjust_weights runs only after the whole backward pass.
-						backtobackprop_weighted_error += layer.Weight[j][k] * layer.Error[j];
+						weighted_error += layer.Weight[j][k] * layer.Error[j];
 						// Accumulates the gradient sign for the delta-bar-delta rule; this is
 						// reset to zero in _adjust_weights after every case.
 						layer.LearningRatesDelta[j][k] += layer.Error[j];
@@ -403,7 +403,7 @@ namespace NxNet_V2
 					}
 					// Overwrites prelayer.Error for every layer down to the input layer; the input
 					// layer's error is computed but never used to change any weight.
-					prelayer.Error[k] = backtobackprop_weighted_error * (1 - prelayer.Activation[k]) * prelayer.Activation[k] * _gain;
+					prelayer.Error[k] = weighted_error * (1 - prelayer.Activation[k]) * prelayer.Activation[k] * _gain;
 				}
 			}
 		}
@@ -600,12 +600,12 @@ namespace NxNet_V2
 			l = dm.GetEvalSampleSize ();
 			
 			double[][] target = new double[l][];
-			double[][] output1 = new double[l][];
+			double[][] outputs = new double[l][];
 
 			for (j = 0; j < l; j++)
 			{
 				target[j] = new double[GetOutputNodes ()];
-				output1[j] = new double[GetOutputNodes ()];
+				outputs[j] = new double[GetOutputNodes ()];
 			}
 
 			output = new double[GetOutputNodes ()];
@@ -634,7 +634,7 @@ namespace NxNet_V2
 				for (j = 0; j < GetOutputNodes (); j++)
 				{
 					target[i][j] = mapcase[j + GetInputNodes ()];
-					output1[i][j] = output[j];
+					outputs[i][j] = output[j];
 				}
 			}
 			for (j = 0; j < l; j++)
@@ -642,7 +642,7 @@ namespace NxNet_V2
 				for (k = 0; k < GetOutputNodes (); k++)
 				{
 					target_mean[k] = target_mean[k] + target[j][k];
-					output_mean[k] = output_mean[k] + output1[j][k];
+					output_mean[k] = output_mean[k] + outputs[j][k];
 				}
 			}
 			for (j = 0; j < GetOutputNodes (); j++)
@@ -655,8 +655,8 @@ namespace NxNet_V2
 				for (k = 0; k < GetOutputNodes (); k++)
 				{
 					target_variance[k] += (target[j][k] - (target_mean[k])) * (target[j][k] - (target_mean[k])) ;
-					output_variance[k] += (output1[j][k] - (output_mean[k])) * (output1[j][k] - (output_mean[k])) ;
-					product[k] += (target[j][k] - (target_mean[k])) * (output1[j][k] - (output_mean[k]));
+					output_variance[k] += (outputs[j][k] - (output_mean[k])) * (outputs[j][k] - (output_mean[k])) ;
+					product[k] += (target[j][k] - (target_mean[k])) * (outputs[j][k] - (output_mean[k]));
 				}
 			}
 			// Degrees of freedom for testing a correlation: n - 2. With fewer than three
