@@ -335,13 +335,11 @@ namespace NxNet_V2
         {
             // For example, NormaliseValue(25, 30, 10) gives 0.75, and ScaleValue(0.75, 30, 10)
             // gives back 25.
-            double new_val = max == min ? 0 : (val - min) / (max - min);
-            return new_val;
+            return max == min ? 0 : (val - min) / (max - min);
         }
         public double ScaleValue(double val, double max, double min) //Scales Output Data
         {
-            double new_val = val * (max - min) + min;
-            return new_val;
+            return val * (max - min) + min;
         }
 		
         

@@ -661,7 +661,7 @@ namespace NxNet_V2
 			}
 			// Degrees of freedom for testing a correlation: n - 2. With fewer than three
 			// evaluation cases, df is zero or negative and the t statistic is not meaningful.
-			double df = (double)l - 2;
+			double df = l - 2;
 
 			for (j = 0; j < GetOutputNodes (); j++)
 			{
@@ -800,8 +800,7 @@ namespace NxNet_V2
 
 			// ReadChars may return fewer than four chars at end of file, which makes this loop
 			// index past the end.
-			char[] header_test = new char[4];
-			header_test = reader.ReadChars (4);
+			char[] header_test = reader.ReadChars (4);
 			for (k = 0; k < 4; k++)
 			{
 				if (header_test[k] != header[k])
